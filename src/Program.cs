@@ -170,7 +170,7 @@ namespace ZTAppsLauncher
 
       // For the TLS 1.1 and TLS 1.2 client entries, DisabledByDefault is set to 0; CreateSubKey
       // builds any missing parts of the path.
-      RegistryKey sChannelProtocols = Registry.LocalMachine.OpenSubKey (@"\Comm\SecurityProviders\SCHANNEL", true);
+      RegistryKey sChannelProtocols = Registry.LocalMachine.OpenSubKey (@"Comm\SecurityProviders\SCHANNEL", true);
       needRestart |= sChannelProtocols.CreateSubKey ("Protocols").CreateSubKey("TLS 1.1").CreateSubKey("Client").CreateOrReplaceValue ("DisabledByDefault", 0, RegistryValueKind.DWord);
       needRestart |= sChannelProtocols.CreateSubKey ("Protocols").CreateSubKey("TLS 1.2").CreateSubKey("Client").CreateOrReplaceValue ("DisabledByDefault", 0, RegistryValueKind.DWord);
 
