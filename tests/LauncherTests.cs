@@ -51,6 +51,13 @@ namespace ZTAppsLauncher.Tests
       return File.Exists (LOGS + name) ? File.ReadAllLines (LOGS + name) : new string[0];
     }
 
+    // The stand-ins write their log after the launcher has returned, so wait for it.
+    private static string[] WaitForLog (string name)
+    {
+      Assert.True (WaitFor (() => Log (name).Length > 0));
+      return Log (name);
+    }
+
     private static bool ZTAppsRunning ()
     {
       return Process.GetProcessesByName ("ZTApps").Length > 0;
@@ -67,7 +74,7 @@ namespace ZTAppsLauncher.Tests
     private static Process StartOwnZTApps ()
     {
       Process own = Process.Start (new ProcessStartInfo (ZTAPPS) { UseShellExecute = false });
-      Assert.True (WaitFor (() => Log ("ZTApps.txt").Length == 1));
+      Assert.Single (WaitForLog ("ZTApps.txt"));
       return own;
     }
 
@@ -160,8 +167,7 @@ namespace ZTAppsLauncher.Tests
     public void AppLaunchStartsZTAppsWithNoArguments ()
     {
       Run ("-applaunch");
-      Assert.True (WaitFor (() => Log ("ZTApps.txt").Length == 1));
-      Assert.Equal ("ZTApps", Log ("ZTApps.txt")[0]);
+      Assert.Equal (new[] { "ZTApps" }, WaitForLog ("ZTApps.txt"));
       EndZTApps ();
     }
 
@@ -169,8 +175,7 @@ namespace ZTAppsLauncher.Tests
     public void AppRestartStartsZTAppsWithRestartFlag ()
     {
       Run ("-apprestart");
-      Assert.True (WaitFor (() => Log ("ZTApps.txt").Length == 1));
-      Assert.Equal ("ZTApps -r", Log ("ZTApps.txt")[0]);
+      Assert.Equal (new[] { "ZTApps -r" }, WaitForLog ("ZTApps.txt"));
       EndZTApps ();
     }
 
@@ -201,8 +206,7 @@ namespace ZTAppsLauncher.Tests
     public void PowerOffWinsOverSystemRestartAndLaunch ()
     {
       Run ("-applaunch -systemrestart -poweroff");
-      Assert.True (WaitFor (() => Log ("restart.txt").Length > 0));
-      Assert.Equal (new[] { "restart -s -v" }, Log ("restart.txt"));
+      Assert.Equal (new[] { "restart -s -v" }, WaitForLog ("restart.txt"));
       Assert.False (ZTAppsRunning ());
     }
 
@@ -210,8 +214,7 @@ namespace ZTAppsLauncher.Tests
     public void SystemRestartCallsRestartWithNoArgumentsAndNoLaunch ()
     {
       Run ("-applaunch -systemrestart");
-      Assert.True (WaitFor (() => Log ("restart.txt").Length > 0));
-      Assert.Equal (new[] { "restart " }, Log ("restart.txt"));
+      Assert.Equal (new[] { "restart " }, WaitForLog ("restart.txt"));
       Assert.False (ZTAppsRunning ());
     }
 
