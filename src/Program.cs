@@ -250,7 +250,7 @@ namespace ZTAppsLauncher
         }
         // Create the marker before restarting, so the next run with -checkconfig knows a restart
         // already happened and asks before restarting again.
-        restartInfoFile.Create ();
+        restartInfoFile.Create ().Close ();
         Process.Start("restart", string.Empty);
       }
       return true;
