@@ -146,7 +146,7 @@ namespace ZTAppsLauncher
       // Each CreateOrReplaceValue result is OR-ed in, so a single changed setting is enough to
       // demand a restart; nothing ever resets the flag to false.
       bool needRestart = false;
-      FileInfo restartInfoFile = new FileInfo (Path.Combine (CommonUtilities.Paths.GetExePath (), "sem"));
+      FileInfo restartInfoFile = new FileInfo (Path.Combine (Paths.GetExePath (), "sem"));
       // The "sem" file next to the exe marks that this check already triggered a restart. It is
       // read and then deleted at once, so it survives exactly one boot.
       bool alreadyRestarted = restartInfoFile.Exists;
@@ -183,17 +183,17 @@ namespace ZTAppsLauncher
       needRestart |= webDefaultSite.CreateOrReplaceValue("UserList", "-*;ztbase;ztadmin;ztsuperuser", RegistryValueKind.String);
       needRestart |= webDefaultSite.CreateOrReplaceValue("Basic", 0, RegistryValueKind.DWord);
       needRestart |= webDefaultSite.CreateOrReplaceValue("NTLM", 1, RegistryValueKind.DWord);
-      needRestart |= webDefaultSite.CreateOrReplaceValue("Default", System.IO.Path.Combine(CommonUtilities.Paths.GetExePath(), "ZTWebConfig.dll"), RegistryValueKind.String);
+      needRestart |= webDefaultSite.CreateOrReplaceValue("Default", Path.Combine(Paths.GetExePath(), "ZTWebConfig.dll"), RegistryValueKind.String);
       needRestart |= webDefaultSite.CreateOrReplaceValue("a", 1, RegistryValueKind.DWord);
 
       RegistryKey webStatic = web.CreateSubKey("/ZTWebResources");
-      needRestart |= webStatic.CreateOrReplaceValue("Default", System.IO.Path.Combine (ConstantValues.Cvd.DIR_DEV_RESOURCES, "www"), RegistryValueKind.String);
+      needRestart |= webStatic.CreateOrReplaceValue("Default", Path.Combine (ConstantValues.Cvd.DIR_DEV_RESOURCES, "www"), RegistryValueKind.String);
       needRestart |= webStatic.CreateOrReplaceValue("a", 0, RegistryValueKind.DWord);
       needRestart |= webStatic.CreateOrReplaceValue("p", 1, RegistryValueKind.DWord);
       needRestart |= webStatic.CreateOrReplaceValue("DirBrowse", 1, RegistryValueKind.DWord);
 
       RegistryKey webSocket = web.CreateSubKey("/ZTRR");
-      needRestart |= webSocket.CreateOrReplaceValue("Default", System.IO.Path.Combine(CommonUtilities.Paths.GetExePath(), "XoneRemoteReaders.dll"), RegistryValueKind.String);
+      needRestart |= webSocket.CreateOrReplaceValue("Default", Path.Combine(Paths.GetExePath(), "XoneRemoteReaders.dll"), RegistryValueKind.String);
       needRestart |= webSocket.CreateOrReplaceValue("a", 0, RegistryValueKind.DWord);
 
       RegistryKey webService = web.CreateSubKey("/X1");
@@ -263,7 +263,7 @@ namespace ZTAppsLauncher
         return;
       // Replacing the attributes with Hidden|System clears ReadOnly, which would otherwise make
       // Delete fail.
-      fi.Attributes = System.IO.FileAttributes.Hidden | System.IO.FileAttributes.System;
+      fi.Attributes = FileAttributes.Hidden | FileAttributes.System;
       fi.Delete ();
     } // func DeleteLicenses
 
