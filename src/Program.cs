@@ -318,14 +318,11 @@ namespace ZTAppsLauncher
       if (!ProcessManager.IsProcessRunning (ztAppsProcName))
         return;
 
-      bool res = false;
-
       int prevPID = ProcessManager.GetIdProcessByName (ztAppsProcName);
       Process prevInstance = Process.GetProcessById (prevPID);
       // Give the previous instance the chance to exit by itself within the wait time; it is killed
       // by name only if it is still alive afterwards.
-      res = prevInstance.WaitForExit (waitingMilliSeconds);
-      if (!res)
+      if (!prevInstance.WaitForExit (waitingMilliSeconds))
         ProcessManager.KillProcessByName (ztAppsProcName);
     } // func KillOldInstance
   } // class Program
