@@ -154,14 +154,14 @@ namespace ZTAppsLauncher
       if (restartInfoFile.Exists)
         restartInfoFile.Delete ();
 
-      RegistryKey rk = Registry.CurrentUser.OpenSubKey("ControlPanel\\Sip", true);
+      RegistryKey sipKey = Registry.CurrentUser.OpenSubKey("ControlPanel\\Sip", true);
       // These two touch the input panel settings under the current user key; any change counts
       // toward a restart.
-      needRestart |= rk.CreateOrReplaceValue ("TurnOffAutoDeploy", 1, RegistryValueKind.DWord);
-      needRestart |= rk.CreateOrReplaceValue("DragStyle", 0, RegistryValueKind.DWord);
+      needRestart |= sipKey.CreateOrReplaceValue ("TurnOffAutoDeploy", 1, RegistryValueKind.DWord);
+      needRestart |= sipKey.CreateOrReplaceValue("DragStyle", 0, RegistryValueKind.DWord);
 
-      RegistryKey utilitiesLink = Registry.LocalMachine.OpenSubKey("Comm\\Autoras", true);
-      utilitiesLink.DeleteValue("RasEntry", false);
+      RegistryKey autoRasKey = Registry.LocalMachine.OpenSubKey("Comm\\Autoras", true);
+      autoRasKey.DeleteValue("RasEntry", false);
 
       RegistryKey idKey = Registry.LocalMachine.OpenSubKey ("Ident", true);
 
